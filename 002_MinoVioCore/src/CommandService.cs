@@ -103,11 +103,11 @@ public sealed class CommandService {
 						+$"\r\n\r\nFișiere salvate ({names.Length}):\r\n"
 						+string.Join("\r\n",names.Select(name=>"Salvat · "+name))
 						+"\r\nSalvat · "+archiveName,
-						LocalSavePath:saved,
-						LocalSaveFileName:archiveName);
+						ExportFolder:saved,
+						ExportFileName:archiveName);
 				}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException){
 					// Local save errors become a failed reply, so the transaction is journaled as
-					// Failed instead of throwing.
+					// Rejected instead of throwing.
 					return new ApiReply(false,"","ANAF_LOCAL_SAVE_FAILED",ex.Message,"");
 				}
 			},cancellationToken);
@@ -135,12 +135,12 @@ public sealed class CommandService {
 				var reply=await send(timeout.Token);
 				bool unknown = reply.ErrorCode?.Contains("UNKNOWN",StringComparison.OrdinalIgnoreCase)==true;
 				// For state-changing commands, an error code containing UNKNOWN means the register
-				// may have run them, so the outcome is NeedsReview instead of Failed.
-				final=pending with{Outcome=readOnly?(reply.ReceiptStatus?Outcome.Succeeded:Outcome.Failed):unknown?Outcome.NeedsReview:(reply.ReceiptStatus?Outcome.Succeeded:Outcome.Failed),Reply=reply};
+				// may have run them, so the outcome is Unknown instead of Rejected.
+				final=pending with{Outcome=readOnly?(reply.ReceiptStatus?Outcome.Accepted:Outcome.Rejected):unknown?Outcome.Unknown:(reply.ReceiptStatus?Outcome.Accepted:Outcome.Rejected),Reply=reply};
 			}catch(Exception ex) when(ex is HttpRequestException or OperationCanceledException or InvalidDataException or JsonException){
 				// A transport error or timeout on a state-changing command leaves its effect
 				// unknown, hence NeedsReview. Read-only commands simply fail.
-				final=pending with{Outcome=readOnly?Outcome.Failed:Outcome.NeedsReview,Reply=new ApiReply(false,"",readOnly?"CONNECTION_ERROR":"UNKNOWN_RESULT",ex.Message,"")} ;
+				final=pending with{Outcome=readOnly?Outcome.Rejected:Outcome.Unknown,Reply=new ApiReply(false,"",readOnly?"CONNECTION_ERROR":"UNKNOWN_RESULT",ex.Message,"")} ;
 			}
 			Store.Save(final);Changed?.Invoke();
 			return final;

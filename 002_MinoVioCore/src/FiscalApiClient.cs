@@ -24,7 +24,7 @@ public sealed partial class FiscalApiClient : IFiscalAnafApiClient, IFiscalApiCl
         AnafReadSelection selection, int deviceId, string token, CancellationToken cancellationToken,
         IProgress<AnafTransferProgress>? progress = null)
     {
-        progress?.Report(new AnafTransferProgress(AnafTransferStage.Connecting, 0));
+        progress?.Report(new AnafTransferProgress(AnafTransferStage.Preparing, 0));
         bool explicitDevice = deviceId > 0;
 
         var serial = "";
@@ -245,8 +245,8 @@ public sealed partial class FiscalApiClient : IFiscalAnafApiClient, IFiscalApiCl
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         using JsonDocument document = JsonDocument.Parse(body);
         JsonElement root = document.RootElement;
-        if (Field(root, "Succes") is not ({ ValueKind: JsonValueKind.True }
-                or { ValueKind: JsonValueKind.False }) success)
+        if (Field(root, "Succes") is not { ValueKind: JsonValueKind.True
+                or JsonValueKind.False } success)
             throw new InvalidDataException(
                 "Răspuns invalid la citirea raportului EvnoNo.");
         bool accepted = success.GetBoolean();
@@ -267,7 +267,7 @@ public sealed partial class FiscalApiClient : IFiscalAnafApiClient, IFiscalApiCl
         return new ApiReply(accepted, "0", TextField(root, "ErrorCode"),
             accepted ? "" : (string.IsNullOrWhiteSpace(errorInfo) ? info : errorInfo),
             accepted ? info : "", body, null,
-            AnafExportFileName: accepted ? ReportExportName.Read(kind,
+            ExportFileName: accepted ? ReportExportName.Read(kind,
                 selection, serial, deviceId, ".txt") : null);
     }
 

@@ -82,7 +82,7 @@ public sealed record Transaction(string Id, DateTimeOffset Created, string Sourc
 string[] Commands, Outcome Outcome, ApiReply? Reply = null, bool ReadOnly = false)
 {
     [System.Text.Json.Serialization.JsonIgnore]
-    public bool NeedsReview => Outcome is Outcome.Sent or Outcome.Unknown && !ReadOnly && !FiscalCommands.IsReadOnly(Commands);
+    public bool NeedsReview => Outcome is Outcome.Sending or Outcome.Unknown && !ReadOnly && !FiscalCommands.IsReadOnly(Commands);
     [System.Text.Json.Serialization.JsonIgnore]
     public string Description => $"{Created.ToLocalTime():dd.MM HH:mm:ss} · {Source} · {Outcome}";
 }
