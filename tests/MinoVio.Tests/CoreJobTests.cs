@@ -159,7 +159,7 @@ public class CoreJobTests
         var options = new ReportOptions("RF", true, DateTime.Today, DateTime.Today, 1, 2, OutputPath: output);
         var stages = new System.Collections.Concurrent.ConcurrentQueue<AnafTransferStage>();
 
-        var result = await service.ExportAnafAsync(Endpoint, options, 4, progress: new SyncProgress(p => stages.Enqueue(p.Stage)));
+        var result = await service.ExportAnafAsync(Endpoint, options, 4, progress: new SyncProgress<AnafTransferProgress>(p => stages.Enqueue(p.Stage)));
         Assert.Equal(Outcome.Accepted, result.Outcome);
         var saved = Path.Combine(output, "ANAF_SN1_Z1-Z2");
         Assert.Equal(saved, result.Reply!.ExportFolder);
@@ -174,11 +174,6 @@ public class CoreJobTests
         Assert.Equal(Outcome.Rejected, refused.Outcome);
         Assert.Equal("NO_Z", refused.Reply!.ErrorCode);
         Assert.Single(Directory.GetDirectories(output));
-    }
-
-    private sealed class SyncProgress(Action<AnafTransferProgress> report) : IProgress<AnafTransferProgress>
-    {
-        public void Report(AnafTransferProgress value) => report(value);
     }
 
     [Fact]
