@@ -32,7 +32,7 @@ public class NetworkSearchTests
 
         var server = await session.FindNextAsync(progress, CancellationToken.None);
         Assert.Equal("10.231.0.2", server!.IpAddress);
-        Assert.Equal("http://10.231.0.2:65400/api/Receipt", server.Address.AbsoluteUri);
+        Assert.Equal("http://10.231.0.2:65400/api/Receipt", server.Address);
         Assert.True(session.HasRemaining);
 
         Assert.Null(await session.FindNextAsync(progress, CancellationToken.None));

@@ -12,10 +12,10 @@ public static class SupportPackageFactory
     public static SupportLogPackage Create(ConnectStore store, ConnectSettings settings, bool lastError, DateTime from, DateTime to, string? apiToken, string? supportKey, CancellationToken token)
     {
         if (from.Date > to.Date) throw new ArgumentException("Verifică intervalul de date.");
-        // Last-error mode ignores the date range and takes rejected, technical-error or
+        // Last-error mode ignores the date range and takes rejected or
         // review-flagged transactions. Otherwise the filter uses local calendar dates, inclusive
         // at both ends.
-        IEnumerable<Transaction> selected = store.ReadTransactions().Where(t => lastError ? t.Outcome is Outcome.Rejected or Outcome.TechnicalError || t.NeedsReview : t.Created.LocalDateTime.Date >= from.Date && t.Created.LocalDateTime.Date <= to.Date);
+        IEnumerable<Transaction> selected = store.ReadTransactions().Where(t => lastError ? t.Outcome is Outcome.Rejected || t.NeedsReview : t.Created.LocalDateTime.Date >= from.Date && t.Created.LocalDateTime.Date <= to.Date);
         // Keeps the first match in ReadTransactions order.
         if (lastError) selected = selected.Take(1);
         // Transactions are scrubbed of apiToken here, and Create scrubs again with supportKey.

@@ -215,10 +215,10 @@ internal sealed partial class MainForm
         var result = await service.ExecuteAsync(endpoint, FiscalCommands.Target(["STATUS^"], deviceId), "Test conexiune", apiToken);
         connectionResult.Text = Describe(result);
         LayoutConnection();
-        SetConnected(result.Outcome == Outcome.Confirmed);
-        status.Text = result.Outcome == Outcome.Confirmed ? $"Conectat la EvnoNo · {endpoint.Host}" : Describe(result);
+        SetConnected(result.Outcome == Outcome.Accepted);
+        status.Text = result.Outcome == Outcome.Accepted ? $"Conectat la EvnoNo · {endpoint.Host}" : Describe(result);
         // Monitoring restarts only when it was requested and the test is confirmed.
-        if (result.Outcome == Outcome.Confirmed && monitorRequested) await StartMonitorAsync(false);
+        if (result.Outcome == Outcome.Accepted && monitorRequested) await StartMonitorAsync(false);
     });
 
     private Task BeginSearchAsync(bool continuing)

@@ -205,8 +205,8 @@ internal sealed partial class MainForm
                     : SupportPackageFactory.Create(store, snapshotSettings, kind == SupportSendChoice.LastError, from, to, snapshotToken, key, ct),
                 supportSettings.LoadAsync,
                 tickets: supportTickets,
-                subject: kind == SupportSendChoice.Ticket ? "Tichet de suport EvnoNo.Connect" : null,
-                ticketOnly: kind == SupportSendChoice.Ticket);
+                ticketTitle: kind == SupportSendChoice.Ticket ? "Tichet de suport EvnoNo.Connect" : null,
+                narrative: kind == SupportSendChoice.Ticket);
             dialog.ShowDialog(this);
             // After the dialog closes, the list is re-read and open tickets refreshed.
             RenderSupportTickets();

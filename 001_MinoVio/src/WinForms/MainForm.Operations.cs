@@ -59,8 +59,8 @@ internal sealed partial class MainForm
             return;
         var result = await service.ExecuteAsync(endpoint, FiscalCommands.Target([command], settings.DeviceId), caption, apiToken);
         // Only the status command updates the connection dot.
-        if (command == "STATUS^") SetConnected(result.Outcome == Outcome.Confirmed);
-        status.Text = command == "STATUS^" && result.Outcome == Outcome.Confirmed ? $"Conectat la EvnoNo · {endpoint.Host}" : Describe(result);
+        if (command == "STATUS^") SetConnected(result.Outcome == Outcome.Accepted);
+        status.Text = command == "STATUS^" && result.Outcome == Outcome.Accepted ? $"Conectat la EvnoNo · {endpoint.Host}" : Describe(result);
     });
 
     private decimal? PromptAmount(bool incoming)
@@ -189,10 +189,10 @@ internal sealed partial class MainForm
 
     private void ShowReport(Transaction result)
     {
-        status.Text = result.Outcome == Outcome.Confirmed && !string.IsNullOrEmpty(result.Reply?.ExportFolder)
+        status.Text = result.Outcome == Outcome.Accepted && !string.IsNullOrEmpty(result.Reply?.ExportFolder)
             ? $"Export ANAF salvat local · {result.Reply!.ExportFolder}" : Describe(result);
         // Only confirmed results keep report text for export.
-        reportText = result.Outcome == Outcome.Confirmed ? result.Reply?.ReceiptInfo : null;
+        reportText = result.Outcome == Outcome.Accepted ? result.Reply?.ReceiptInfo : null;
         reportFileName = result.Reply?.ExportFileName;
         UpdateExport();
     }

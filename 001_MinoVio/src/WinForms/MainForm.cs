@@ -204,7 +204,7 @@ internal sealed partial class MainForm : Form
             // Restores the first confirmed report text, in the order the store returns
             // transactions, so it can still be exported after a restart. Only commands with these
             // prefixes count.
-            if (store.ReadTransactions().FirstOrDefault(t => t.Outcome == Outcome.Confirmed && !string.IsNullOrWhiteSpace(t.Reply?.ReceiptInfo) &&
+            if (store.ReadTransactions().FirstOrDefault(t => t.Outcome == Outcome.Accepted && !string.IsNullOrWhiteSpace(t.Reply?.ReceiptInfo) &&
                 t.Commands.Any(c => c.StartsWith("MF", StringComparison.Ordinal) || c.StartsWith("JE", StringComparison.Ordinal) || c.StartsWith("BONINFO", StringComparison.Ordinal) || c.StartsWith("RAPZINFO", StringComparison.Ordinal) || c.StartsWith("ZREP", StringComparison.Ordinal))) is { } last)
             {
                 // ShowReport overwrites the status line, so the text that was there before is put
@@ -536,6 +536,7 @@ internal sealed partial class MainForm : Form
         journal.AutoGenerateColumns = false;
         journal.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         journal.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
+        journal.RowTemplate.Height = 40;
         journal.DefaultCellStyle = new DataGridViewCellStyle { Font = Theme.Font(9), ForeColor = Theme.Text, BackColor = Color.White, SelectionBackColor = Theme.Info, SelectionForeColor = Theme.Text, Padding = new Padding(6), WrapMode = DataGridViewTriState.True };
         journal.EnableHeadersVisualStyles = false;
         journal.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Info, ForeColor = Theme.Text, Font = Theme.Font(9, true), Padding = new Padding(6) };
@@ -564,7 +565,7 @@ internal sealed partial class MainForm : Form
             foreach (var transaction in transactions.Take(200))
             {
                 var index = journal.Rows.Add(transaction.Created.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"), transaction.Source,
-                    transaction.Outcome == Outcome.Confirmed ? "Confirmat" : transaction.Outcome == Outcome.Rejected ? "Respins" : transaction.Outcome == Outcome.Reconciled ? "Verificat manual" : "Neconfirmat");
+                    transaction.Outcome == Outcome.Accepted ? "Confirmat" : transaction.Outcome == Outcome.Rejected ? "Respins" : transaction.Outcome == Outcome.Reconciled ? "Verificat manual" : "Neconfirmat");
                 journal.Rows[index].Tag = transaction;
             }
             journal.ClearSelection();
@@ -630,7 +631,7 @@ internal sealed partial class MainForm : Form
     /// the operation.
     /// </summary>
     private static string Describe(Transaction result) =>
-        result.Outcome == Outcome.Confirmed ? $"Confirmat de EvnoNo · număr: {result.Reply?.ReceiptNumber}" :
+        result.Outcome == Outcome.Accepted ? $"Confirmat de EvnoNo · număr: {result.Reply?.ReceiptNumber}" :
         result.Outcome == Outcome.Rejected ? $"Respins / indisponibil · {result.Reply?.ErrorCode}: {result.Reply?.ErrorInfo}" :
         result.Outcome == Outcome.Reconciled ? "Verificat manual pe echipament." :
         $"Rezultat neconfirmat · {result.Reply?.ErrorInfo ?? "Aplicația s-a oprit în timpul operațiunii."} Verifică echipamentul înainte de continuare.";
