@@ -7,7 +7,7 @@ dotnet build MinoVio.slnx -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 tests=tests/MinoVio.Tests/bin/Debug/net48/MinoVio.Tests.dll
 export MONO_IOMAP=all
-mono "$runner" "$tests" -noshadow -notrait Category=Network
+xvfb-run -a mono "$runner" "$tests" -noshadow -notrait Category=Network
 
 netns=../shared/netns.sh
 "$netns" up
