@@ -51,6 +51,7 @@ public sealed class SupportLogPackage
         var preview = new StringBuilder();
         int count = 0;
         long capturedBytes = 0;
+        bool partialPreview = false;
         // The context size counts toward the limit together with the event bytes.
         var contextBytes = Encoding.UTF8.GetBytes(SupportLogSanitizer.Sanitize(JObject.FromObject(safe), knownSecret).ToString(Formatting.Indented));
         preview.AppendLine(Encoding.UTF8.GetString(contextBytes));
@@ -71,7 +72,8 @@ public sealed class SupportLogPackage
                     throw new InvalidDataException("Jurnalul depășește 20 MB. Restrângeți intervalul sau filtrele și reîncercați.");
                 stream.Write(bytes, 0, bytes.Length);
                 // Preview is capped at 65536 characters, so the line that crosses the cap is cut
-                // short.
+                // short, and any cut or skipped line makes the preview partial.
+                partialPreview |= preview.Length + line.Length > 65536;
                 if (preview.Length < 65536)
                     preview.Append(line.Substring(0, Math.Min(line.Length, 65536 - preview.Length)));
                 count++;
@@ -82,7 +84,7 @@ public sealed class SupportLogPackage
         // package.
         if (count == 0) throw new InvalidDataException(lastError ? "Nu există erori în selecția curentă." : "Nu există evenimente în selecția curentă.");
         if (package.Length > MaximumBytes) throw new InvalidDataException("Pachetul depășește limita de 20 MB.");
-        if (capturedBytes > 65536) preview.AppendLine("\n[Previzualizare parțială. Pachetul conține toate evenimentele selectate.]");
+        if (partialPreview) preview.AppendLine("\n[Previzualizare parțială. Pachetul conține toate evenimentele selectate.]");
         return new SupportLogPackage(lastError ? "EvnoNo-last-error.zip" : "EvnoNo-journal.zip", package.ToArray(), preview.ToString(), count, safe);
     }
 }

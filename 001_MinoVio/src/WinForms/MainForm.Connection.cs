@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,8 +34,9 @@ internal sealed partial class MainForm
         {
             if (!changingAddress) { CancelProbe(); SetConnected(null); }
         };
-        // If changing the Windows setting fails, the previous value is restored both in Windows
-        // (best effort) and on the checkbox. changingStartup stops the handler re-entering.
+        // If changing the Windows setting fails, the previous value is restored in Windows (best
+        // effort), in the settings and on the checkbox. changingStartup stops the handler
+        // re-entering.
         startup.CheckedChanged += (_, _) =>
         {
             if (changingStartup) return;
@@ -49,6 +51,7 @@ internal sealed partial class MainForm
             catch (Exception exception)
             {
                 try { WindowsStartup.SetEnabled(previous); } catch { }
+                settings = settings with { StartWithWindows = previous };
                 changingStartup = true;
                 startup.Checked = previous;
                 changingStartup = false;
@@ -247,7 +250,9 @@ internal sealed partial class MainForm
                 if (!continuing || networkSearch is null || networkSearch.Template.Scheme != endpoint.Scheme || networkSearch.Template.Port != endpoint.Port || networkSearch.Template.AbsolutePath != endpoint.AbsolutePath)
                 {
                     networkSearch = new NetworkDiscovery(new FiscalApiClient(http)).CreateSession(endpoint);
+                    var oldResults = searchResults.Controls.Cast<Control>().ToArray();
                     searchResults.Controls.Clear();
+                    foreach (var oldResult in oldResults) oldResult.Dispose();
                 }
                 UpdateSearch();
                 if (networkSearch.Total == 0)
